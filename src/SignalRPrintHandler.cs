@@ -31,6 +31,7 @@ public class SignalRPrintHandler : SignalRHandlerBase
         // The server pushes a queue ID, and the job body is downloaded separately over HTTP.
         hubConnection.On<string>("PrintJob", RunPrintJob);
         hubConnection.On("ListPrinters", RegisterPrinters);
+        hubConnection.Closed += _ => { ConnectionClosed?.Invoke(); return Task.CompletedTask; };
     }
 
     public static async Task<HttpResponseMessage> Ping(SettingsData settings)
@@ -262,9 +263,7 @@ public class SignalRPrintHandler : SignalRHandlerBase
         foreach (var img in imageEntries)
         {
             // Each image needs a sibling with a .json extension, e.g. "p1.png" needs "p1.json".
-            // Replace swaps every occurrence of the extension text, so a name that contains it
-            // earlier in the path maps differently.
-            var pageInfoName = img.FullName.Replace(Path.GetExtension(img.FullName), ".json");
+            var pageInfoName = Path.ChangeExtension(img.FullName, ".json");
             var found = pageInfos.Where(a => a.FullName == pageInfoName).FirstOrDefault();
             // One missing page info stops the whole job, and Success stays false.
             if (found == null)
