@@ -24,12 +24,6 @@ public class ImagePrintDocument : PrintDocument
         DefaultPageSettings.PaperSource = paperSource;
     }
 
-    protected override void OnBeginPrint(PrintEventArgs e)
-    {
-        pageIndex = 0;
-        base.OnBeginPrint(e);
-    }
-
     protected override void OnQueryPageSettings(QueryPageSettingsEventArgs e)
     {
         e.PageSettings.Landscape = pages[pageIndex].PageInfo.Landscape;
