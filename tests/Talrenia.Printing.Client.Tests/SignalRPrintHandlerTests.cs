@@ -34,9 +34,9 @@ public class SignalRPrintHandlerTests(ServerFixture server) : IClassFixture<Serv
             foreach (var name in entries)
             {
                 using var buffer = new MemoryStream();
-                using var image = new Bitmap(40, 60);
                 if (Path.GetExtension(name) is ".png" or ".jpg")
-                    image.Save(buffer, name.EndsWith(".png") ? ImageFormat.Png : ImageFormat.Jpeg);
+                    using (var image = new Bitmap(40, 60))
+                        image.Save(buffer, name.EndsWith(".png") ? ImageFormat.Png : ImageFormat.Jpeg);
                 else
                     buffer.Write("{}"u8);
                 using var entry = archive.CreateEntry(name).Open();
