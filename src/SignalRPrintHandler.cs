@@ -170,13 +170,13 @@ public class SignalRPrintHandler : SignalRHandlerBase
         };
         var downloadSuccess = false;
         // The zip goes to a temp file because ZipFile.OpenRead needs a path. The file is deleted
-        // only on the print path below; an early return after a failed download leaves it in
-        // place.
+        // after a failed download and after printing.
         var path = Path.GetTempFileName();
         PrintJobRequest printJobRequest;
         using (var tempFile = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, true))
         {
-            var res = await GetHttpClient().PostAsJsonAsync(settings.URL + ApiEndpoint + "/DownloadPrintJob", request);
+            using var httpClient = GetHttpClient();
+            using var res = await httpClient.PostAsJsonAsync(settings.URL + ApiEndpoint + "/DownloadPrintJob", request);
             // The job settings travel in response headers, so they are read before the body is
             // copied.
             printJobRequest = PrintJobRequest.FromHeaders(res.Headers);
@@ -205,6 +205,7 @@ public class SignalRPrintHandler : SignalRHandlerBase
         {
             result.Success = false;
             result.Message = "Error Downloading Print Job";
+            File.Delete(path);
             // The status send is not awaited, so a send failure is not observed here.
             Connection?.SendAsync("SetPrintJobStatus", result);
             return;
@@ -280,14 +281,19 @@ public class SignalRPrintHandler : SignalRHandlerBase
             var page = new ImagePage(img.Open(), pageInfo);
             imageStreams.Add(page);
         }
-        var settings = UserPrinterSettings(request);
-        using var printDocument = new ImagePrintDocument(imageStreams, settings.PrinterSettings, settings.PageSettings.PaperSource);
-        printDocument.Print();
-
-        // These streams are skipped if Print throws. The zip is still disposed by its using.
-        foreach (var page in imageStreams)
+        try
         {
-            page.Stream.Dispose();
+            var settings = UserPrinterSettings(request);
+            using var printDocument = new ImagePrintDocument(imageStreams, settings.PrinterSettings, settings.PageSettings.PaperSource);
+            printDocument.Print();
+        }
+        finally
+        {
+            // The streams are disposed even when the printer is not valid or Print throws.
+            foreach (var page in imageStreams)
+            {
+                page.Stream.Dispose();
+            }
         }
         result.Message = "Done Printing to " + request.PrinterName;
         Printing?.Invoke(result.Message);
