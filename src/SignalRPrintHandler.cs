@@ -225,7 +225,7 @@ public class SignalRPrintHandler : SignalRHandlerBase
                     {
                         IDPrintQueue = IDPrintQueue,
                         PrinterName = printJobRequest.PrinterName,
-                        Message = $"Unknown Document Type",
+                        Message = "Unknown Document Type",
                     };
                     break;
             }
@@ -323,7 +323,7 @@ public class SignalRPrintHandler : SignalRHandlerBase
                 }
             }
 
-            if (printData.PrintToFile == true)
+            if (printData.PrintToFile)
             {
                 var fileName = printData.IDPrintQueue + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss");
                 var path = settings.FileOutputPath ?? "printfiles";
