@@ -283,8 +283,8 @@ public class SignalRPrintHandler : SignalRHandlerBase
         }
         try
         {
-            var settings = UserPrinterSettings(request);
-            using var printDocument = new ImagePrintDocument(imageStreams, settings.PrinterSettings, settings.PageSettings.PaperSource);
+            var printSettings = UserPrinterSettings(request);
+            using var printDocument = new ImagePrintDocument(imageStreams, printSettings.PrinterSettings, printSettings.PageSettings.PaperSource);
             printDocument.Print();
         }
         finally
